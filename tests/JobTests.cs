@@ -15,9 +15,9 @@ namespace updHelper.Tests
 
         public JobTests()
         {
-            Directory.CreateDirectory(Path.Combine(_dir, "Temp"));
-            File.Copy(Path.Combine(Built, "updHelper.exe"), Path.Combine(_dir, "updHelper.exe"));
-            File.Copy(Path.Combine(Built, "updater1", "mpAutoUpdater.exe"), Path.Combine(_dir, "mpAutoUpdater.exe"));
+            Directory.CreateDirectory(InDir("Temp"));
+            File.Copy(Path.Combine(Built, "updHelper.exe"), InDir("updHelper.exe"));
+            File.Copy(Path.Combine(Built, "updater1", "mpAutoUpdater.exe"), InDir("mpAutoUpdater.exe"));
         }
 
         public void Dispose() => Directory.Delete(_dir, true);
@@ -72,9 +72,9 @@ namespace updHelper.Tests
         public void Job2_InstallsOnlyTheUpdatersOwnPackages()
         {
             File.WriteAllText(InDir("readme.txt"), "old");
-            Zip(@"Temp/mpAutoUpdater.mpif", ("lang/de.txt", null), ("readme.txt", null));
-            Zip(@"Temp/Other.mpif", ("other.txt", null));
-            Zip(@"Temp/sub/mpAutoUpdater.mpif", ("sub.txt", null));
+            Zip("Temp/mpAutoUpdater.mpif", ("lang/de.txt", null), ("readme.txt", null));
+            Zip("Temp/Other.mpif", ("other.txt", null));
+            Zip("Temp/sub/mpAutoUpdater.mpif", ("sub.txt", null));
             RunHelper();
             Assert.Equal("lang/de.txt", File.ReadAllText(InDir("lang/de.txt")));
             Assert.Equal("readme.txt", File.ReadAllText(InDir("readme.txt")));
@@ -88,7 +88,7 @@ namespace updHelper.Tests
         [Fact]
         public void Job3_ReportsARaisedVersion()
         {
-            Zip(@"Temp/mpAutoUpdater.mpif", ("mpAutoUpdater.exe", Path.Combine(Built, "updater2", "mpAutoUpdater.exe")));
+            Zip("Temp/mpAutoUpdater.mpif", ("mpAutoUpdater.exe", Path.Combine(Built, "updater2", "mpAutoUpdater.exe")));
             RunHelper();
             Assert.True(File.Exists(InDir("updMsg.txt")));
             Assert.False(Directory.Exists(InDir("Temp")));
@@ -99,7 +99,7 @@ namespace updHelper.Tests
         public void Job4_RefusesEntriesOutsideTheProgramFolder()
         {
             string outside = "../" + Path.GetFileName(_dir) + ".txt";
-            Zip(@"Temp/mpAutoUpdater.mpif", ("mpAutoUpdater.exe", Path.Combine(Built, "updater2", "mpAutoUpdater.exe")), (outside, null));
+            Zip("Temp/mpAutoUpdater.mpif", ("mpAutoUpdater.exe", Path.Combine(Built, "updater2", "mpAutoUpdater.exe")), (outside, null));
             RunHelper();
             Assert.False(File.Exists(InDir(outside)));
             // The install failed although the raised exe came first: no message, and Temp stays.
