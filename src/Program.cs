@@ -45,9 +45,7 @@ namespace updHelper
                             // Temp is kept when the version did not rise, so the packages stay in
                             // place after an unchanged install.
                             if (versAfter > versBefore) {
-                                // The returned stream is never closed, so the file handle stays
-                                // open until this process exits.
-                                File.Create(Path.Combine(CurDir, "updMsg.txt"));
+                                File.Create(Path.Combine(CurDir, "updMsg.txt")).Dispose();
                                 Directory.Delete(Path.Combine(CurDir, "Temp"), true);
                             }
                         }
@@ -88,7 +86,7 @@ namespace updHelper
                 foreach (string file in files)
                 {
                     // ReSharper disable once AssignNullToNotNullAttribute
-                    using (ZipArchive zipArc = ZipFile.Open(file, ZipArchiveMode.Update))
+                    using (ZipArchive zipArc = ZipFile.OpenRead(file))
                         // Extract to Application dir, replace if exists
                         ExtractToDirectory(zipArc, CurDir, overwrite: true);
                 }
