@@ -15,7 +15,7 @@ namespace updHelper
         private static string CurDir => _curDir ?? (_curDir = AssemblyDirectory);
 
         static void Main(string[] args)
-       {
+        {
             // The updater is stopped first because its own files are overwritten below; the pause
             // gives each killed process time to release them.
             foreach (Process existingApp in Process.GetProcessesByName("mpAutoUpdater"))
